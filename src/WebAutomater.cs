@@ -597,6 +597,21 @@ namespace Syvetix
 			return (MSHTML.HTMLInputButtonElement[])o.ToArray(typeof(MSHTML.HTMLInputButtonElement));
 		}
 
+		public MSHTML.HTMLButtonElement[] GetAllButtonButtons()
+		{
+			IHTMLElementCollection elements = ((HTMLDocument)this.IE.Document).all;
+			ArrayList o = new ArrayList();
+			foreach (object obj in elements)
+			{
+				if (obj is MSHTML.HTMLButtonElement)
+				{
+					HTMLButtonElement h = (HTMLButtonElement)obj;
+					o.Add(h);
+				}
+			}
+			return (MSHTML.HTMLButtonElement[])o.ToArray(typeof(MSHTML.HTMLButtonElement));
+		}
+
 		public MSHTML.IHTMLInputElement[] GetAllFileInputs()
 		{
             MSHTML.IHTMLInputElement[] inputs = this.GetAllInputElements();
@@ -1001,7 +1016,7 @@ namespace Syvetix
 						this.isDocumentComplete = false;
 						this.downloads = 0;
 					}
-					((MSHTML.DispHTMLInputElement)button).click();
+					((MSHTML.DispHTMLButtonElement)button).click();
 					this.WaitForComplete();
 					return;
 
