@@ -32,13 +32,15 @@ public class WebAutomaterTests : IClassFixture<Browser>
 		+ "<a href='done.html'>Next</a><span id='label'>Label</span></body></html>";
 	private readonly Browser browser;
 	private readonly WebAutomater wa;
+	private readonly string form;
+	private readonly string done;
 
 	public WebAutomaterTests(Browser browser)
 	{
 		this.browser = browser;
 		this.wa = browser.WebAutomater;
-		this.Write("done.html", "<html><head><title>Done</title></head><body>Done</body></html>");
-		this.Write("form.html", Form);
+		this.done = this.Write("done.html", "<html><head><title>Done</title></head><body>Done</body></html>");
+		this.form = this.Write("form.html", Form);
 	}
 
 	private string Write(string name, string text)
@@ -57,7 +59,7 @@ public class WebAutomaterTests : IClassFixture<Browser>
 
 	private void OpenForm()
 	{
-		this.wa.Navigate(this.Write("form.html", Form));
+		this.wa.Navigate(this.form);
 	}
 
 	[Fact]
@@ -83,11 +85,10 @@ public class WebAutomaterTests : IClassFixture<Browser>
 	[Fact]
 	public void RunXml_fills_a_form_from_variables_and_submits_it()
 	{
-		string form = this.Write("form.html", Form);
 		string script = this.Script("<Navigate url='@page' /><SetInputStringValue inputId='name' elementValue='@name' />"
 			+ "<SetInputStringValue inputId='city' elementValue='@city' /><WaitSeconds seconds='1' /><ClickSubmitButtonWithValue buttonValue='Save' />");
-		this.wa.RunXml(script, new Hashtable { { "@page", form }, { "@name", "Ada" } });
-		Assert.StartsWith(this.Write("done.html", "<title>Done</title>") + "?name=Ada&city=%40city&", this.wa.LocationURL);
+		this.wa.RunXml(script, new Hashtable { { "@page", this.form }, { "@name", "Ada" } });
+		Assert.StartsWith(this.done + "?name=Ada&city=%40city&", this.wa.LocationURL);
 	}
 
 	[Fact]
@@ -115,14 +116,13 @@ public class WebAutomaterTests : IClassFixture<Browser>
 	[Fact]
 	public void Navigate_loads_the_page_and_logs_it()
 	{
-		string url = this.Write("form.html", Form);
-		this.wa.Navigate(url);
-		Assert.Equal(url, this.wa.LocationURL);
+		this.OpenForm();
+		Assert.Equal(this.form, this.wa.LocationURL);
 		Assert.Equal("Form", this.wa.GetTitle());
 		Assert.Equal("Bob", this.wa.GetInputValue("name"));
 		Assert.Equal("person", this.wa.GetElementAttribute("name", "data-kind"));
 		Assert.Contains("<SPAN id=label>Label</SPAN>", this.wa.GetDocumentHTML());
-		Assert.Contains("Navigating to " + url, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebAutomater.log")));
+		Assert.Contains("Navigating to " + this.form, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebAutomater.log")));
 	}
 
 	[Fact]
