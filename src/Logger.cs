@@ -3,7 +3,7 @@ using System.IO;
 namespace Syvetix.GSUtils
 {
 	/// <summary>
-	/// Appends one dated line a call to WebAutomater.log in the program's folder. Calls from the
+	/// Appends one dated line per call to WebAutomater.log in the program's folder. Calls from the
 	/// page-load timer and the caller's thread are taken one at a time.
 	/// </summary>
 	public class Logger

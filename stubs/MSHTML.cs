@@ -116,16 +116,21 @@ namespace MSHTML
 		public IHTMLElement documentElement { get { return this.Wrap(this.html.DocumentNode.Element("html")); } }
 		public IHTMLWindow2 parentWindow { get { return this.window; } }
 
+		private HtmlNode TitleNode
+		{
+			get { return this.Elements.FirstOrDefault(n => n.Name == "title"); }
+		}
+
 		public string title
 		{
 			get
 			{
-				HtmlNode t = this.Elements.FirstOrDefault(n => n.Name == "title");
+				HtmlNode t = this.TitleNode;
 				return t == null ? "" : HtmlEntity.DeEntitize(t.InnerText).Trim();
 			}
 			set
 			{
-				HtmlNode t = this.Elements.FirstOrDefault(n => n.Name == "title");
+				HtmlNode t = this.TitleNode;
 				if (t == null)
 					t = this.html.DocumentNode.Element("html").PrependChild(this.html.CreateElement("title"));
 				t.RemoveAllChildren();
@@ -275,6 +280,14 @@ namespace MSHTML
 		}
 
 		/// <summary>
+		/// The attribute as an absolute URL, resolved against the page's; empty when it is missing.
+		/// </summary>
+		protected string Url(string attributeName)
+		{
+			return this.node.Attributes[attributeName] == null ? "" : this.document.Resolve(this.node.Attributes[attributeName].Value);
+		}
+
+		/// <summary>
 		/// Submits the enclosing form as GET to its action, the named fields as the query string.
 		/// </summary>
 		protected void Submit()
@@ -293,7 +306,7 @@ namespace MSHTML
 					fields.Add(Uri.EscapeDataString(field.name) + "=" + Uri.EscapeDataString(field.value));
 			}
 			string action = form.GetAttributeValue("action", "");
-			Uri target = action.Length == 0 ? this.document.url : new Uri(this.document.Resolve(action));
+			Uri target = new Uri(this.document.Resolve(action));
 			this.document.browser.Load(target.GetLeftPart(UriPartial.Path) + "?" + string.Join("&", fields.ToArray()));
 		}
 	}
@@ -303,7 +316,7 @@ namespace MSHTML
 		public HTMLInputElementClass(HTMLDocumentClass document, HtmlNode node) : base(document, node) { }
 
 		public string type { get { return this.node.GetAttributeValue("type", "text").ToLowerInvariant(); } }
-		public string src { get { return this.node.Attributes["src"] == null ? "" : this.document.Resolve(this.node.Attributes["src"].Value); } }
+		public string src { get { return this.Url("src"); } }
 		public string alt { get { return this.Attribute("alt"); } }
 
 		public bool @checked
@@ -338,7 +351,7 @@ namespace MSHTML
 	{
 		public HTMLAnchorElementClass(HTMLDocumentClass document, HtmlNode node) : base(document, node) { }
 
-		public string href { get { return this.node.Attributes["href"] == null ? "" : this.document.Resolve(this.node.Attributes["href"].Value); } }
+		public string href { get { return this.Url("href"); } }
 
 		protected override void DefaultAction()
 		{
