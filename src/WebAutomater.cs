@@ -197,12 +197,18 @@ namespace Syvetix
 			XmlTextReader r = new XmlTextReader(fs);
 			// Without a resolver, external DTDs and entities in the script file are not fetched.
 			r.XmlResolver = null;
-			xmlDoc.Load(r);
+			try
+			{
+				xmlDoc.Load(r);
+			}
+			finally
+			{
+				r.Close();
+				fs.Close();
+			}
 			XmlElement docElem = xmlDoc.DocumentElement;
 			if (docElem.Name != "WebAutomater")
 				throw new Exception("You are attempting to use the WebAutomater with an invalid Xml File. (Incorrect Parent Node)");
-			r.Close();
-			fs.Close();
 			foreach (XmlNode node in docElem.ChildNodes)
 			{
 				if (node.Name == "SetParameter")
@@ -214,7 +220,7 @@ namespace Syvetix
 						node.Attributes["testValue"].Value);
 					parms.Add(parm);
 				}
-				else 
+				else if (!(node is XmlComment))
 				{
 					for (int i=0;i<node.Attributes.Count;i++)
 					{
@@ -245,8 +251,9 @@ namespace Syvetix
 
 
 		/// <summary>
-		/// Runs every child of the WebAutomater root node in document order. The first failing
-		/// command stops the run by throwing. A null vars is treated as an empty table.
+		/// Runs every child of the WebAutomater root node but comments, in document order. The
+		/// first failing command stops the run by throwing. A null vars is treated as an empty
+		/// table.
 		/// </summary>
 		public void RunXml(string xmlfile, Hashtable vars)
 		{
@@ -256,15 +263,22 @@ namespace Syvetix
 			FileStream fs = new FileStream(xmlfile, FileMode.Open, FileAccess.Read, FileShare.Read);
 			XmlTextReader r = new XmlTextReader(fs);
 			r.XmlResolver = null;
-			xmlDoc.Load(r);
+			try
+			{
+				xmlDoc.Load(r);
+			}
+			finally
+			{
+				r.Close();
+				fs.Close();
+			}
 			XmlElement docElem = xmlDoc.DocumentElement;
 			if (docElem.Name != "WebAutomater")
 				throw new Exception("You are attempting to use the WebAutomater with an invalid Xml File. (Incorrect Parent Node)");
-			r.Close();
-			fs.Close();
 			foreach (XmlNode node in docElem.ChildNodes)
 			{
-				this.ExecuteNode(node,vars);
+				if (!(node is XmlComment))
+					this.ExecuteNode(node,vars);
 			}
 		}
 
@@ -572,7 +586,7 @@ namespace Syvetix
 			{
 				// Elements with "nav" in their class name are also treated as anchors, besides A
 				// tags.
-				if (obj.tagName == "A" || (obj.className != null && obj.className.Contains("nav")))
+				if ((obj.tagName == "A" || (obj.className != null && obj.className.Contains("nav"))) && obj is MSHTML.IHTMLAnchorElement)
 				{
 					MSHTML.IHTMLAnchorElement h = (MSHTML.IHTMLAnchorElement)obj;
 					o.Add(h);
@@ -588,7 +602,7 @@ namespace Syvetix
 			foreach (MSHTML.IHTMLElement obj in elements)
 			{
 				IHTMLElement2 ele2 = (IHTMLElement2)obj;
-				if (this.IsInputElement(obj))
+				if (this.IsInputElement(obj) && obj is MSHTML.HTMLInputButtonElement)
 				{
 					MSHTML.HTMLInputButtonElement h = (MSHTML.HTMLInputButtonElement)obj;
 					o.Add(h);
@@ -685,7 +699,7 @@ namespace Syvetix
 				{
 					MSHTML.IHTMLInputElement h= (MSHTML.IHTMLInputElement)obj;
 				}
-				if (this.IsInputElement(obj))
+				if (this.IsInputElement(obj) && obj is MSHTML.IHTMLInputElement)
 				{
 					MSHTML.IHTMLInputElement h = (MSHTML.IHTMLInputElement)obj;
 					o.Add(h);
@@ -1239,7 +1253,7 @@ namespace Syvetix
 					docIsComplete = this.isDocumentComplete;
 				}
 			}
-			if (seconds == this.TimeoutSeconds)
+			if (!docIsComplete)
 				throw new TimeoutException();
 		}
 
@@ -1295,6 +1309,7 @@ namespace Syvetix
 			if (inputEle == null)
 			{
 				Syvetix.GSUtils.Logger.WriteToLog("Was told to set '"+inputName+"', but i could not find the input field on this page.");
+				throw new Exception("Was told to set '"+inputName+"', but i could not find the input field on this page.");
 			}
 
 			inputEle.value = elementValue;
@@ -1353,8 +1368,8 @@ namespace Syvetix
 			HTMLSelectElement ele = GetSelectElement(inputId);
 			string options = ((DispHTMLSelectElement)ele).innerHTML;
 			// Matches only options with numeric values whose text follows the value attribute
-			// directly. The option text is placed into the pattern as given.
-			Regex getValue = new Regex("<OPTION value=(?<val>\\d+)>"+option+"<",RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			// directly. The option text is matched literally.
+			Regex getValue = new Regex("<OPTION value=(?<val>\\d+)>"+Regex.Escape(option)+"<",RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			Match m = getValue.Match(options);
 			if (m.Success)
 			{
@@ -1393,25 +1408,28 @@ namespace Syvetix
 		/// </summary>
 		private void TimerDocumentComplete(object o)
 		{
+            string documentHTML = null;
             try
             {
-                string documentHTML = this.GetDocumentHTML();
+                documentHTML = this.GetDocumentHTML();
                 // The browser's own error page is recognised by its stylesheet name and reloaded
                 // once at the current URL.
                 if (documentHTML != null && documentHTML.Contains("NewErrorPageTemplate.css") && !NoMoreReloadYouJustDidThat)
                 {
                     Console.WriteLine("Recovering from 404 In DocumentComplete!");
                     Syvetix.GSUtils.Logger.WriteToLog("Recovering from 404 in Document Complete @ " + LocationURL);
-                    this.Navigate(LocationURL);
-                    // Set after the reload so the next tick that still sees the error page does
-                    // not reload again. Any tick without the marker clears it below, so each error
-                    // page gets at most one reload in a row.
+                    // Set before the reload, which blocks this tick while it waits, so the ticks
+                    // that still see the error page do not reload again and can mark it complete.
+                    // Only a tick that reads a page without the marker clears it below, so each
+                    // error page gets at most one reload in a row.
                     NoMoreReloadYouJustDidThat = true; //oops, we still caught it twice. don't do that again. (1004 was caught more than once when it really was a 404 page, so avoid endless loops here)
+                    this.Navigate(LocationURL);
                     return;
                 }
             }
             catch { }
-            NoMoreReloadYouJustDidThat = false;
+            if (documentHTML != null && !documentHTML.Contains("NewErrorPageTemplate.css"))
+                NoMoreReloadYouJustDidThat = false;
 			lock(this.webAutoLock)
 			{
 				// eventsFired is counted by the download, navigate and document-complete handlers,
@@ -1562,13 +1580,15 @@ namespace Syvetix
 		}
 
 		/// <summary>
-		/// Does nothing once IE is null, so Close, which clears IE, runs at most once through
-		/// Dispose.
+		/// Once IE is null it only stops the page-load timer, so Close, which clears IE, runs at
+		/// most once through Dispose.
 		/// </summary>
 		public void Dispose()
 		{
 			if (this.IE != null)
 				this.Close();
+			else if (this.pageLoadTimer != null)
+				this.pageLoadTimer.Dispose();
 		}
 	}
 

@@ -29,7 +29,7 @@ public class WebAutomaterTests : IClassFixture<Browser>
 		+ "<input type='checkbox' id='news' name='news' value='yes'>"
 		+ "<input type='radio' name='drink' value='tea' checked><input type='radio' name='drink' value='milk'><input type='radio' name='food' value='milk'>"
 		+ "<input type='submit' value='Save'><button name='via' value='Send'>Send</button></form>"
-		+ "<a href='done.html'>Next</a><span id='label'>Label</span></body></html>";
+		+ "<a href='done.html'>Next</a><span id='label'>Label</span><div class='nav'><b class='button'>Menu</b></div></body></html>";
 	private readonly Browser browser;
 	private readonly WebAutomater wa;
 	private readonly string form;
@@ -138,6 +138,10 @@ public class WebAutomaterTests : IClassFixture<Browser>
 		this.wa.Navigate(new Uri(path).AbsoluteUri);
 		await writer;
 		Assert.Equal("Late", this.wa.GetTitle());
+		string never = new Uri(Path.Combine(this.browser.Folder, "never.html")).AbsoluteUri;
+		this.wa.Navigate(never);
+		Assert.Contains("NewErrorPageTemplate.css", this.wa.GetDocumentHTML());
+		Assert.Single(File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebAutomater.log")), l => l.EndsWith("@ " + never));
 	}
 
 	[Fact]
@@ -177,6 +181,7 @@ public class WebAutomaterTests : IClassFixture<Browser>
 		this.wa.SelectValueByOption("size", "Large");
 		this.wa.SetCheckboxValue("news", true, false);
 		Assert.Throws<ApplicationException>(() => this.wa.SetCheckboxValue("missing", true, true));
+		Assert.Contains("'missing'", Assert.Throws<Exception>(() => this.wa.SetInputStringValueByName("missing", "Eve")).Message);
 		this.wa.ClickSubmitButtonWithValue("Save");
 		Assert.EndsWith("?name=Eve&city=7&note=Hi%20there&size=2&news=yes&drink=tea", this.wa.LocationURL);
 	}
@@ -201,7 +206,7 @@ public class WebAutomaterTests : IClassFixture<Browser>
 	public void Index_lookups_past_the_end_throw_with_their_counts()
 	{
 		this.OpenForm();
-		Assert.Contains("only 19 elements", Assert.Throws<Exception>(() => this.wa.GetElementByIndex(99)).Message);
+		Assert.Contains("only 21 elements", Assert.Throws<Exception>(() => this.wa.GetElementByIndex(99)).Message);
 		Assert.Contains("only 7 buttons", Assert.Throws<Exception>(() => this.wa.ClickButtonByIndex(99)).Message);
 	}
 }
