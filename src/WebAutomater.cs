@@ -1308,8 +1308,9 @@ namespace Syvetix
 			//it'll be there. damn race conditions.
 			if (inputEle == null)
 			{
-				Syvetix.GSUtils.Logger.WriteToLog("Was told to set '"+inputName+"', but i could not find the input field on this page.");
-				throw new Exception("Was told to set '"+inputName+"', but i could not find the input field on this page.");
+				string err = "Was told to set '"+inputName+"', but i could not find the input field on this page.";
+				Syvetix.GSUtils.Logger.WriteToLog(err);
+				throw new Exception(err);
 			}
 
 			inputEle.value = elementValue;
