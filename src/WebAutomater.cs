@@ -601,7 +601,6 @@ namespace Syvetix
 			ArrayList o = new ArrayList();
 			foreach (MSHTML.IHTMLElement obj in elements)
 			{
-				IHTMLElement2 ele2 = (IHTMLElement2)obj;
 				if (this.IsInputElement(obj) && obj is MSHTML.HTMLInputButtonElement)
 				{
 					MSHTML.HTMLInputButtonElement h = (MSHTML.HTMLInputButtonElement)obj;
@@ -695,10 +694,6 @@ namespace Syvetix
 			ArrayList o = new ArrayList();
 			foreach (MSHTML.IHTMLElement obj in elements)
 			{
-				if (obj is MSHTML.IHTMLInputElement)
-				{
-					MSHTML.IHTMLInputElement h= (MSHTML.IHTMLInputElement)obj;
-				}
 				if (this.IsInputElement(obj) && obj is MSHTML.IHTMLInputElement)
 				{
 					MSHTML.IHTMLInputElement h = (MSHTML.IHTMLInputElement)obj;
@@ -790,7 +785,7 @@ namespace Syvetix
 				this.isDocumentComplete = false;
 				this.downloads = 0;
 			}
-			((MSHTML.DispHTMLAnchorElement)(MSHTML.HTMLAnchorElement)this.GetElementByValue("A",anchorValue)).click();
+			((MSHTML.DispHTMLAnchorElement)this.GetElementByValue("A",anchorValue)).click();
 			this.WaitForComplete();
 		}
 
@@ -821,7 +816,7 @@ namespace Syvetix
 				this.isDocumentComplete = false;
 				this.downloads = 0;
 			}
-			((MSHTML.DispHTMLInputElement)(MSHTML.HTMLInputElement)this.GetElementByValue("INPUT",inputValue)).click();
+			((MSHTML.DispHTMLInputElement)this.GetElementByValue("INPUT",inputValue)).click();
 			this.WaitForComplete();
 		}
 		
@@ -832,7 +827,7 @@ namespace Syvetix
 				this.isDocumentComplete = false;
 				this.downloads = 0;
 			}
-			((MSHTML.DispHTMLInputElement)(MSHTML.HTMLInputElement)this.GetElementByTitle("INPUT",inputTitle)).click();
+			((MSHTML.DispHTMLInputElement)this.GetElementByTitle("INPUT",inputTitle)).click();
 			this.WaitForComplete();
 		}
 
