@@ -529,11 +529,11 @@ namespace Syvetix
         {
             if (!reUseLastFields)
                 this.lastInputElements = this.GetAllInputElements();
-            foreach (MSHTML.IHTMLInputElement i in this.lastInputElements)
+            foreach (MSHTML.IHTMLInputElement input in this.lastInputElements)
             {
-                if (i.name == inputName)
+                if (input.name == inputName)
                 {
-                    return i;
+                    return input;
                 }
             }
             IHTMLElementCollection ecl = ((HTMLDocument)this.IE.Document).getElementsByName(inputName);
@@ -935,13 +935,13 @@ namespace Syvetix
 		object file;
 		public void ClickBrowseAndFillFileInputWithName(string fileName, string filePath)
 		{
-			MSHTML.IHTMLInputElement[] anchors = this.GetAllFileInputs();
-			foreach (MSHTML.IHTMLInputElement anchor in anchors)
+			MSHTML.IHTMLInputElement[] fileInputs = this.GetAllFileInputs();
+			foreach (MSHTML.IHTMLInputElement fileInput in fileInputs)
 			{
-				if (anchor.name == fileName)
+				if (fileInput.name == fileName)
 				{
 					Thread thrd = new Thread(new ThreadStart(ThreadClick));
-					file =anchor;
+					file =fileInput;
 					thrd.Start();
 					// Waits at most 5 s for the click thread, then types the path and Enter into
 					// whatever window has focus, normally the file dialog.
