@@ -694,7 +694,7 @@ namespace Syvetix
 			ArrayList o = new ArrayList();
 			foreach (MSHTML.IHTMLElement obj in elements)
 			{
-				if (this.IsInputElement(obj) && obj is MSHTML.IHTMLInputElement)
+				if (obj is MSHTML.IHTMLInputElement)
 				{
 					MSHTML.IHTMLInputElement h = (MSHTML.IHTMLInputElement)obj;
 					o.Add(h);
