@@ -1404,28 +1404,30 @@ namespace Syvetix
 		/// </summary>
 		private void TimerDocumentComplete(object o)
 		{
-            string documentHTML = null;
             try
             {
-                documentHTML = this.GetDocumentHTML();
+                string documentHTML = this.GetDocumentHTML();
                 // The browser's own error page is recognised by its stylesheet name and reloaded
                 // once at the current URL.
-                if (documentHTML != null && documentHTML.Contains("NewErrorPageTemplate.css") && !NoMoreReloadYouJustDidThat)
+                if (documentHTML != null && documentHTML.Contains("NewErrorPageTemplate.css"))
                 {
-                    Console.WriteLine("Recovering from 404 In DocumentComplete!");
-                    Syvetix.GSUtils.Logger.WriteToLog("Recovering from 404 in Document Complete @ " + LocationURL);
-                    // Set before the reload, which blocks this tick while it waits, so the ticks
-                    // that still see the error page do not reload again and can mark it complete.
-                    // Only a tick that reads a page without the marker clears it below, so each
-                    // error page gets at most one reload in a row.
-                    NoMoreReloadYouJustDidThat = true; //oops, we still caught it twice. don't do that again. (1004 was caught more than once when it really was a 404 page, so avoid endless loops here)
-                    this.Navigate(LocationURL);
-                    return;
+                    if (!NoMoreReloadYouJustDidThat)
+                    {
+                        Console.WriteLine("Recovering from 404 In DocumentComplete!");
+                        Syvetix.GSUtils.Logger.WriteToLog("Recovering from 404 in Document Complete @ " + LocationURL);
+                        // Set before the reload, which blocks this tick while it waits, so the ticks
+                        // that still see the error page do not reload again and can mark it complete.
+                        // Only a tick that reads a page without the marker clears it, so each error
+                        // page gets at most one reload in a row.
+                        NoMoreReloadYouJustDidThat = true; //oops, we still caught it twice. don't do that again. (1004 was caught more than once when it really was a 404 page, so avoid endless loops here)
+                        this.Navigate(LocationURL);
+                        return;
+                    }
                 }
+                else if (documentHTML != null)
+                    NoMoreReloadYouJustDidThat = false;
             }
             catch { }
-            if (documentHTML != null && !documentHTML.Contains("NewErrorPageTemplate.css"))
-                NoMoreReloadYouJustDidThat = false;
 			lock(this.webAutoLock)
 			{
 				// eventsFired is counted by the download, navigate and document-complete handlers,
